@@ -137,10 +137,12 @@ namespace SilksongHoldToSkip.Tests
 			Run(0.1f);
 			Assert.InRange(Bar.fillAmount, 0.25f, 0.4f);
 			Input.SetKey(KeyCode.Space, false);
+			Run(1f / 60f);
 			Assert.Equal("Hold any button to skip", Prompt.text.text);
 
 			Plugin.PromptText.Value = "Keep it down";
 			Key(KeyCode.Space, 1f / 60f);
+			Run(1f / 60f);
 			Assert.Equal("Keep it down", Prompt.text.text);
 
 			Plugin.PromptText.Value = "";

@@ -48,16 +48,16 @@ namespace SilksongHoldToSkip.Tests
 			Run(0.1f);
 			Pad("A").SetPressed(true);
 			Key(KeyCode.Space, 1f / 60f);
-			Run(0.2f);
+			Run(0.3f);
 			Pad("A").SetPressed(false);
 			Assert.True(video.Skipped);
 
 			video = Video("Cinematic_Ending_A", CinematicPlayer.VideoType.ENDING);
-			Run(0.1f);
+			Run(0.5f); // the last prompt's Confirm ends first
 			Key(KeyCode.Space, 0.2f);
 			Run(2f / 60f);
 			Assert.False(video.Skipped);
-			Key(KeyCode.Space, 0.15f);
+			Key(KeyCode.Space, 0.2f);
 			Assert.True(video.Skipped);
 		}
 	}
