@@ -47,13 +47,14 @@ manager.AddComponent<Plugin>();
 string scene = arguments[0];
 SceneManager.LoadScene(scene);
 CinematicPlayer video = null;
+CutsceneHelper helper = null;
 CreditsHelper credits = null;
 AudioSource[] sounds = Array.Empty<AudioSource>();
 FsmFloat endTime = null;
 if (arguments[1].Equals("credits", StringComparison.OrdinalIgnoreCase))
 {
 	var go = new GameObject("credits");
-	var helper = go.AddComponent<CutsceneHelper>();
+	helper = go.AddComponent<CutsceneHelper>();
 	helper.nextSceneType = CutsceneHelper.NextScene.CINE_END;
 	helper.startSkipLocked = true;
 	credits = go.AddComponent<CreditsHelper>();
@@ -101,7 +102,8 @@ for (int i = 2; i < arguments.Count;)
 	set(false);
 }
 
-Console.WriteLine(video != null ? $"Video skipped: {video.Skipped}" : $"Forced bloom: {GameCameras.SilentInstance.cameraController.IsBloomForced}");
+Console.WriteLine($"Cutscene skipped: {video?.Skipped ?? helper.Skipped}");
+Console.WriteLine($"Forced bloom: {GameCameras.SilentInstance.cameraController.IsBloomForced}");
 Console.WriteLine($"Active scene: {SceneManager.GetActiveScene().name}");
 Console.WriteLine($"Sound volumes: {string.Join(", ", sounds.Select(s => $"{s.gameObject.name} {s.volume:0.##}"))}");
 Console.WriteLine($"FSM End Time: {endTime?.Value.ToString("0.##", CultureInfo.InvariantCulture) ?? "-"}");

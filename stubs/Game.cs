@@ -225,7 +225,8 @@ public class CutsceneHelper : MonoBehaviour
 	public NextScene nextSceneType;
 	public bool startSkipLocked;
 
-	private bool _skipping;
+	/// <summary>Not the game's: Skip has run.</summary>
+	public bool Skipped { get; private set; }
 
 	private void Start()
 	{
@@ -238,9 +239,9 @@ public class CutsceneHelper : MonoBehaviour
 
 	public void Skip()
 	{
-		if (!_skipping)
+		if (!Skipped)
 		{
-			_skipping = true;
+			Skipped = true;
 			StartCoroutine(ToNextScene());
 		}
 	}
