@@ -10,7 +10,6 @@
 using System;
 using System.Collections;
 using GlobalEnums;
-using HutongGames.PlayMaker;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

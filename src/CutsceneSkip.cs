@@ -7,8 +7,6 @@
  * Used and Offered, and the scene-change handler and Arm's own scene check end the tracking.
  */
 using GlobalEnums;
-using HarmonyLib;
-using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace SilksongHoldToSkip

@@ -7,10 +7,8 @@
  * game's skip and enters Confirm, which keeps the prompt up 0.3 seconds before an instant hide.
  */
 using System;
-using BepInEx.Configuration;
 using GlobalEnums;
 using InControl;
-using TeamCherry.Localization;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -12,12 +12,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using InControl;
-using TeamCherry.Localization;
-using UnityEngine;
-using UnityEngine.Audio;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 
 namespace SilksongHoldToSkip
 {
