@@ -90,13 +90,13 @@ namespace SilksongHoldToSkip
 			// KeepSkipMode at 0 runs last and sees the mode as the other prefixes left it.
 			bool patched =
 				Patch(typeof(InputHandler), "SetSkipMode", null, nameof(CutsceneSkip.AfterSetSkipMode),
-					typeof(CutsceneSkip), 400) &
+					typeof(CutsceneSkip), Priority.Normal) &
 				Patch(typeof(InputHandler), "SetSkipMode", nameof(CutsceneSkip.RecordRequestedMode), null,
-					typeof(CutsceneSkip), 800) &
+					typeof(CutsceneSkip), Priority.First) &
 				Patch(typeof(InputHandler), "SetSkipMode", nameof(CutsceneSkip.KeepSkipMode), null,
-					typeof(CutsceneSkip), 0) &
+					typeof(CutsceneSkip), Priority.Last) &
 				Patch(typeof(GameManager), nameof(GameManager.SkipCutscene), nameof(CutsceneSkip.BeforeSkipCutscene), null,
-					typeof(CutsceneSkip), 400);
+					typeof(CutsceneSkip), Priority.Normal);
 			if (patched)
 			{
 				// Without this handler an armed scene would only be released by a later Arm call
@@ -107,20 +107,20 @@ namespace SilksongHoldToSkip
 				// but their code returns early while Ready is false.
 				CinematicSkip.Ready =
 					Patch(typeof(GameCameras), nameof(GameCameras.OnCinematicEnd), null, nameof(CinematicSkip.AfterCinematicEnd),
-						typeof(CinematicSkip), 400) &&
-					Patch(typeof(CinematicPlayer), "Start", nameof(CinematicSkip.BeforeStart), null, typeof(CinematicSkip), 400) &&
+						typeof(CinematicSkip), Priority.Normal) &&
+					Patch(typeof(CinematicPlayer), "Start", nameof(CinematicSkip.BeforeStart), null, typeof(CinematicSkip), Priority.Normal) &&
 					Patch(typeof(CinematicPlayer), nameof(CinematicPlayer.TriggerStartVideo),
-						nameof(CinematicSkip.BeforeTriggerStartVideo), null, typeof(CinematicSkip), 400);
+						nameof(CinematicSkip.BeforeTriggerStartVideo), null, typeof(CinematicSkip), Priority.Normal);
 				CreditsSkip.Ready =
-					Patch(typeof(CutsceneHelper), nameof(CutsceneHelper.Skip), nameof(CreditsSkip.BeforeSkip), null, typeof(CreditsSkip), 400) &&
-					Patch(typeof(CutsceneHelper), "Start", nameof(CreditsSkip.BeforeStart), null, typeof(CreditsSkip), 0);
+					Patch(typeof(CutsceneHelper), nameof(CutsceneHelper.Skip), nameof(CreditsSkip.BeforeSkip), null, typeof(CreditsSkip), Priority.Normal) &&
+					Patch(typeof(CutsceneHelper), "Start", nameof(CreditsSkip.BeforeStart), null, typeof(CreditsSkip), Priority.Last);
 			}
 
 			// Installed whether or not the skip-mode patches succeeded; BeforeCutsceneInput acts
 			// on any cutscene whose input handler is in SKIP_PROMPT mode.
 			HoldSkip.Ready =
-				Patch(typeof(InputHandler), nameof(InputHandler.CutsceneInput), nameof(HoldSkip.BeforeCutsceneInput), null, typeof(HoldSkip), 400) &&
-				Patch(typeof(UIManager), nameof(UIManager.HideCutscenePrompt), nameof(HoldSkip.BeforeHidePrompt), null, typeof(HoldSkip), 400);
+				Patch(typeof(InputHandler), nameof(InputHandler.CutsceneInput), nameof(HoldSkip.BeforeCutsceneInput), null, typeof(HoldSkip), Priority.Normal) &&
+				Patch(typeof(UIManager), nameof(UIManager.HideCutscenePrompt), nameof(HoldSkip.BeforeHidePrompt), null, typeof(HoldSkip), Priority.Normal);
 			Log.LogInfo($"[Plugin] Hold to Skip {Version}: ending and room videos {OnOff(CinematicSkip.Ready)}, " +
 				$"end credits {OnOff(CreditsSkip.Ready)}, hold to skip {OnOff(HoldSkip.Ready)}.");
 		}
@@ -145,7 +145,7 @@ namespace SilksongHoldToSkip
 		/// priority applies only to the prefix, and the postfix keeps Harmony's default. A priority
 		/// of exactly 0 also marks a prefix that must run after the patches of QolHarmonyId.
 		/// </summary>
-		private bool Patch(Type type, string method, string prefix, string postfix, Type patches, int priority = 400)
+		private bool Patch(Type type, string method, string prefix, string postfix, Type patches, int priority = Priority.Normal)
 		{
 			var target = AccessTools.Method(type, method);
 			if (target == null)
@@ -155,7 +155,7 @@ namespace SilksongHoldToSkip
 				return false;
 			}
 			var prefixMethod = prefix != null ? new HarmonyMethod(patches, prefix) { priority = priority } : null;
-			if (prefixMethod != null && priority == 0)
+			if (prefixMethod != null && priority == Priority.Last)
 			{
 				prefixMethod.after = new[] { QolHarmonyId };
 			}
