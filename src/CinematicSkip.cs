@@ -143,7 +143,7 @@ namespace SilksongHoldToSkip
 					{
 						continue;
 					}
-					value.Value = UnityEngine.Time.time;
+					value.Value = Time.time;
 					Plugin.Log.LogInfo($"[CinematicSkip] {scene.name}: FSM '{fsm.FsmName}' on " +
 						$"'{fsm.gameObject.name}' ends its wait for the audio.");
 					return;

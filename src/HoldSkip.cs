@@ -124,7 +124,7 @@ namespace SilksongHoldToSkip
 			return false;
 		}
 
-		internal static bool BeforeHidePrompt(bool isInstant, System.Action onEnd)
+		internal static bool BeforeHidePrompt(bool isInstant, Action onEnd)
 		{
 			if (_phase == Phase.Hidden)
 			{
