@@ -173,7 +173,6 @@ namespace SilksongHoldToSkip
 					// mode left SKIP_PROMPT, so a hold in progress counts as released.
 					if (_inputFrame != Time.frameCount)
 					{
-						// The cutscene no longer takes input: the hold ends.
 						Release();
 					}
 					else
